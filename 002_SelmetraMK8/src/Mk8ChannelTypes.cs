@@ -7,6 +7,7 @@ namespace Selmetra.MK8
     public enum Mk8ChannelTypes
     {
         Unavailable = 0,
+        None = Unavailable,
         Unassigned = 1,
         Humidity = 2,
         Thermistor = 3,
