@@ -944,12 +944,12 @@ namespace Selmetra.MK8
                 //last page needs to be loaded with some existing data
                 if (firstEepromData.Count % 128 != 0)
                 {
-                    // The end of the offset data is located relative to slot B when there is more
-                    // than one channel, and relative to slot A otherwise.
+                    // The end of the offset data is located from the start of the block, which
+                    // begins with slot A's offset data.
                     DeviceSetupChannelRecord channelPage = channelCount > 1 ? allPages.ChannelPages[0].SetupB : allPages.ChannelPages[0].SetupA;
 
                     //get the end of the data
-                    int pageEndPointer = (((channelPage.OffsetTablePointer / 128) * 128) + firstEepromData.Count);
+                    int pageEndPointer = startPointer + firstEepromData.Count;
                     pageEndPointer = (pageEndPointer / 128) * 128;
                     int pageEndStart = ((pageEndPointer / 128) + 1) * 128;
 
@@ -959,9 +959,9 @@ namespace Selmetra.MK8
 
                     if (getEnd.IsValid)
                     {
-                        int getLength = pageEndStart - ((channelPage.OffsetTablePointer / 128) * 128 + firstEepromData.Count);
+                        int getLength = pageEndStart - (startPointer + firstEepromData.Count);
 
-                        firstEepromData.AddRange(SelmetraDataHandler.GetSubArray(getEnd.Result, getLength, (128 - getLength)));
+                        firstEepromData.AddRange(SelmetraDataHandler.GetSubArray(getEnd.Result, (128 - getLength), getLength));
                     }
                     else
                     {
