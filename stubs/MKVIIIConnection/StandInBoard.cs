@@ -305,7 +305,7 @@ namespace IMC.ATE.MKVIIIConnection
             CarrierOn = false;
             long logged = -1;
 
-            string directory = Path.GetDirectoryName(typeof(StandInBoard).Assembly.Location);
+            string directory = AppDomain.CurrentDomain.BaseDirectory;
             foreach (string rawLine in File.ReadAllLines(Path.Combine(directory, DataFileName)))
             {
                 string line = rawLine.Trim();
