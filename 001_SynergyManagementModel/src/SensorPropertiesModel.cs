@@ -482,7 +482,7 @@ namespace Synergy.Management.Model
 		{
 		}
 
-		public CalibrationField(SynergyCalibrationField field, Nullable<float> value, string alternateValue)
+		public CalibrationField(SynergyCalibrationField field, Nullable<float> value, string alternateValue = null)
 		{
 			// The enum member name is what goes on the wire, so renaming a SynergyCalibrationField
 			// member changes the JSON.

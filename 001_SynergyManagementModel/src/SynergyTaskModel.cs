@@ -196,7 +196,7 @@ namespace Synergy.Management.Model
         {
             var config = new ThreePointCalibrationConfig();
             config.ChannelNumber = channelId;
-            config.ChannelType = channelType;
+            config.ChannelType = (CalibrationChannelTypes)channelType;
 
             // Each field is a separate GET request to the server, so reading one thermistor
             // channel makes nine round trips. A WebException from any of them leaves this method
@@ -229,7 +229,7 @@ namespace Synergy.Management.Model
         {
             var config = new ThreePointCalibrationConfig();
             config.ChannelNumber = channelId;
-            config.ChannelType = channelType;
+            config.ChannelType = (CalibrationChannelTypes)channelType;
             config.HardwareSerial = GetCalibrationStringField(sensor.ID, channelId, SynergyCalibrationField.HardwareSerialNumber);
             config.CalH = GetCalibrationField(sensor.ID, channelId, SynergyCalibrationField.HighCalibration);
             config.CalM = GetCalibrationField(sensor.ID, channelId, SynergyCalibrationField.MidCalibration);
@@ -254,7 +254,7 @@ namespace Synergy.Management.Model
         {
             var config = new PlatinumCalibrationConfig();
             config.ChannelNumber = channelId;
-            config.ChannelType = channelType;
+            config.ChannelType = (CalibrationChannelTypes)channelType;
             config.HardwareSerial = GetCalibrationStringField(sensor.ID, channelId, SynergyCalibrationField.HardwareSerialNumber);
             config.CalH = GetCalibrationField(sensor.ID, channelId, SynergyCalibrationField.HighCalibration);
             config.CalM = GetCalibrationField(sensor.ID, channelId, SynergyCalibrationField.MidCalibration);
@@ -283,7 +283,7 @@ namespace Synergy.Management.Model
         {
             var config = new LinearCalibrationConfig();
             config.ChannelNumber = channelId;
-            config.ChannelType = channelType;
+            config.ChannelType = (CalibrationChannelTypes)channelType;
             config.HardwareSerial = GetCalibrationStringField(sensor.ID, channelId, SynergyCalibrationField.HardwareSerialNumber) ?? "";
             // The offset is rounded half away from zero before it is truncated to int. For example
             // 2.5 becomes 3 and -2.5 becomes -3, where a plain cast would give 2 and -2.
@@ -308,7 +308,7 @@ namespace Synergy.Management.Model
         {
             var config = new DigitalCalibrationConfig();
             config.ChannelNumber = channelId;
-            config.ChannelType = channelType;
+            config.ChannelType = (CalibrationChannelTypes)channelType;
             // No fields are fetched for a digital channel; only the channel identity and an empty
             // serial are set.
             config.HardwareSerial = "";
@@ -347,7 +347,7 @@ namespace Synergy.Management.Model
         {
             var config = new PrecisionThermocoupleCalibrationConfig();
             config.ChannelNumber = channelId;
-            config.ChannelType = channelType;
+            config.ChannelType = (CalibrationChannelTypes)channelType;
             config.HardwareSerial = GetCalibrationStringField(sensor.ID, channelId, SynergyCalibrationField.HardwareSerialNumber);
             config.CountAt0 = (int)GetCalibrationField(sensor.ID, channelId, SynergyCalibrationField.CountAtZero);
             config.CountAtHigh = (int)GetCalibrationField(sensor.ID, channelId, SynergyCalibrationField.CountAtµV);
@@ -375,7 +375,7 @@ namespace Synergy.Management.Model
         {
             var config = new DifferentialPressureCalibrationConfig();
             // ChannelNumber is not set on this config, unlike the other calibration getters.
-            config.ChannelType = channelType;
+            config.ChannelType = (CalibrationChannelTypes)channelType;
             config.HardwareSerial = GetCalibrationStringField(sensor.ID, channelId, SynergyCalibrationField.HardwareSerialNumber);
             // The same rounding is used here as for the linear offset, so the DP offset is rounded
             // the same way.
