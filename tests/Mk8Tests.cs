@@ -35,6 +35,18 @@ namespace Tests
             return result.Result;
         }
 
+        /// <summary>
+        /// Writes the config at the linear channel 2's display table and reads it back as the type.
+        /// </summary>
+        private async Task<ChannelCalibrationData> WriteAndReadBack(ChannelCalibrationData config, Mk8ChannelTypes channelType)
+        {
+            config.ChannelNumber = 2;
+            config.DisplayTableEeprom = 1;
+            config.DisplayTablePointer = 33040;
+            Assert.True((await device.SetCalibration(Serial, config)).Result);
+            return await ReadCalibration(channelType, 2);
+        }
+
         [Fact]
         public async Task FindsTheBoardAndReadsVersionAndCurrentValues()
         {
@@ -233,6 +245,29 @@ namespace Tests
             Assert.Equal(afterRecord, await ReadFlash(1, 33040, 112));
             Assert.Equal(100, reported.Last());
             Assert.True(reported.Count > 100);
+        }
+
+        [Fact]
+        public async Task LinearLuxUvAndDigitalCalibrationsReadBackWhatWasWritten()
+        {
+            LinearCalibrationConfig linear = (LinearCalibrationConfig)await ReadCalibration(Mk8ChannelTypes.Linear, 2);
+            Assert.Equal(new[] { "Pressure", "kPa", "1" }, new[] { linear.Title.TrimEnd('\0'), linear.Units.TrimEnd('\0'), linear.DecimalPlace.ToString() });
+            linear.Title = "Flow";
+            linear.Units = "L/s";
+            linear.DecimalPlace = 2;
+            LinearCalibrationConfig writtenLinear = (LinearCalibrationConfig)await WriteAndReadBack(linear, Mk8ChannelTypes.Linear);
+            Assert.Equal(new[] { "Flow", "L/s", "2" }, new[] { writtenLinear.Title.TrimEnd('\0'), writtenLinear.Units.TrimEnd('\0'), writtenLinear.DecimalPlace.ToString() });
+
+            // Every type but the precision thermocouple has a display table of the same size, so
+            // each record lands where the linear channel's setup points.
+            LuxCalibrationConfig lux = (LuxCalibrationConfig)await WriteAndReadBack(new LuxCalibrationConfig { ChannelType = CalibrationChannelTypes.Lux, HighAlarm = 900, LowAlarm = 10, Gain = 2.5, Offset = 30 }, Mk8ChannelTypes.Lux);
+            Assert.Equal(new double[] { 900, 10, 2.5, 30 }, new double[] { lux.HighAlarm, lux.LowAlarm, lux.Gain, lux.Offset });
+
+            UvCalibrationConfig uv = (UvCalibrationConfig)await WriteAndReadBack(new UvCalibrationConfig { ChannelType = CalibrationChannelTypes.Uv, Gain = 0.5, Offset = 12, Threshold = 300, UvDataView = 3 }, Mk8ChannelTypes.UV);
+            Assert.Equal(new double[] { 0.5, 12, 300, 3 }, new double[] { uv.Gain, uv.Offset, uv.Threshold, uv.UvDataView });
+
+            DigitalCalibrationConfig digital = (DigitalCalibrationConfig)await WriteAndReadBack(new DigitalCalibrationConfig { ChannelType = CalibrationChannelTypes.Digital, HighAlarm = 500, LowAlarm = 20 }, Mk8ChannelTypes.Digital);
+            Assert.Equal(new[] { 500, 20 }, new[] { digital.HighAlarm, digital.LowAlarm });
         }
 
         [Fact]

@@ -310,9 +310,10 @@ namespace Selmetra.MK8
 
             source.Add((byte)data.ChannelType);
 
-            // GetBytes of an Int32 produces 4 bytes per alarm.
-            source.AddRange(BitConverter.GetBytes(data.HighAlarm));
-            source.AddRange(BitConverter.GetBytes(data.LowAlarm));
+            source.Add((byte)data.HighAlarm);
+            source.Add((byte)(data.HighAlarm >> 8));
+            source.Add((byte)data.LowAlarm);
+            source.Add((byte)(data.LowAlarm >> 8));
 
             source.AddRange(new byte[16]);
             
@@ -410,9 +411,7 @@ namespace Selmetra.MK8
             source.AddRange(BitConverter.GetBytes(data.Gain));
             source.AddRange(BitConverter.GetBytes((Int16)data.Offset));
             source.AddRange(BitConverter.GetBytes((Int16)data.Threshold));
-            // The view byte is taken from this instance, while all the other fields come from the
-            // argument.
-            source.Add(this.UvDataView);
+            source.Add(data.UvDataView);
 
             while (source.Count < 133)
                 source.Add(0);

@@ -66,10 +66,14 @@ namespace Selmetra.MK8
                     DigitalCalibrationConfig digital = new DigitalCalibrationConfig();
                     return digital.Serialize((DigitalCalibrationConfig)data);
                 case CalibrationChannelTypes.Linear:
-                case CalibrationChannelTypes.Lux:
-                case CalibrationChannelTypes.Uv:
                     LinearCalibrationConfig linear = new LinearCalibrationConfig();
                     return linear.Serialize((LinearCalibrationConfig)data);
+                case CalibrationChannelTypes.Lux:
+                    LuxCalibrationConfig lux = new LuxCalibrationConfig();
+                    return lux.Serialize((LuxCalibrationConfig)data);
+                case CalibrationChannelTypes.Uv:
+                    UvCalibrationConfig uv = new UvCalibrationConfig();
+                    return uv.Serialize((UvCalibrationConfig)data);
                 case CalibrationChannelTypes.PT100:
                     PlatinumCalibrationConfig platinum = new PlatinumCalibrationConfig();
                     return platinum.Serialize((PlatinumCalibrationConfig)data);
@@ -195,11 +199,9 @@ namespace Selmetra.MK8
             Offset = BitConverter.ToInt16(data, 21);
             // Gain is read from offset 25 because Serialize writes Offset as a 4-byte int at 21.
             Gain = BitConverter.ToDouble(data, 25);
-            Title = Encoding.UTF8.GetString(data, 33, 31);
-            Units = Encoding.UTF8.GetString(data, 64, 31);
-            // Decimal place is read at 97, while Serialize writes it right after the two 16-byte
-            // text fields, at 65.
-            DecimalPlace = data[97];
+            Title = Encoding.UTF8.GetString(data, 33, 16);
+            Units = Encoding.UTF8.GetString(data, 49, 16);
+            DecimalPlace = data[65];
             DisplayTableEeprom = displayEeprom;
             DisplayTablePointer = displayPointer;
         }
