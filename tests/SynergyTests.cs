@@ -307,7 +307,16 @@ namespace Tests
             Assert.Equal(UrlResult.Failed, CloseBoxes(() => noService.CheckServiceConnection(null), captions));
             Assert.EndsWith("/ems/none", noService.ServiceUrl);
 
-            Assert.Equal(new[] { "Synergy connection", "Synergy connection" }, captions);
+            // No service and no swap possible.
+            var noSwap = new SynergyTaskModel(admin, url.Replace("/ems/api/", "/synergy/"));
+            Assert.Equal(UrlResult.Failed, CloseBoxes(() => noSwap.CheckServiceConnection(null), captions));
+
+            // The swapped URL refuses the credentials: the retry ends there.
+            var refusedAfterSwap = new SynergyTaskModel(Credentials("admin", "wrong"), url.Replace("/ems/", "/EMS/"));
+            Assert.Equal(UrlResult.Failed, CloseBoxes(() => refusedAfterSwap.CheckServiceConnection(null), captions));
+            Assert.Equal(url.TrimEnd('/'), refusedAfterSwap.ServiceUrl);
+
+            Assert.Equal(Enumerable.Repeat("Synergy connection", 4), captions);
         }
 
         [Fact]
@@ -330,6 +339,7 @@ namespace Tests
             var read = model.GetDPCalibration(rig, 2, "admin", null, rig.ChannelType2);
 
             Assert.Equal("DP-0009", read.HardwareSerial);
+            Assert.Equal(2, read.ChannelNumber);
             Assert.Equal(new[] { -6, 0.5, 21 }, new[] { read.Offset, read.Gain, read.RefTemp });
             Assert.Equal(new short[] { -3, 0, 0, 0, 0, 0, 0, 0, 0, 0, 9 }, read.ZeroOffsets);
         }

@@ -75,8 +75,9 @@ namespace Synergy.Management.Model
                 uResult = UrlResult.OK;
 
             // Loops at most twice: a WebException on the first pass may swap the ems/EMS case in
-            // the URL and set iRetry to 1, and a second WebException resets iRetry to 0 and ends
-            // the loop. If no swap is possible, iRetry stays 0 and the loop ends after one pass.
+            // the URL and set iRetry to 1, and a second WebException or a refusal resets iRetry
+            // to 0 and ends the loop. If no swap is possible, iRetry stays 0 and the loop ends
+            // after one pass.
             do
             {
                 try
@@ -89,6 +90,7 @@ namespace Synergy.Management.Model
                         return uResult;
                     // Authentication error
                     uResult = UrlResult.Failed;
+                    iRetry = 0;
                     sMessage = LocalisationResourceManager.GetString("AuthenticationError");
                 }
                 catch (WebException ex)
@@ -129,10 +131,9 @@ namespace Synergy.Management.Model
             } while (iRetry > 0);
 
             // Every path that does not succeed reaches this box, including the
-            // NotSupportedException and UriFormatException cases. Those leave uResult at its
-            // current value, so they can return OK even though the connection failed.
+            // NotSupportedException and UriFormatException cases, and returns Failed.
             MessageBox.Show(parent, String.Format(LocalisationResourceManager.GetString("CannotConnect"), sMessage), LocalisationResourceManager.GetString("CannotConnectTitle"), MessageBoxButtons.OK, MessageBoxIcon.Error);
-            return uResult;
+            return UrlResult.Failed;
         }
 
         protected bool CheckCredentials(CredentialsRequest credentials)
@@ -374,7 +375,7 @@ namespace Synergy.Management.Model
         public DifferentialPressureCalibrationConfig GetDPCalibration(TaskSensorData sensor, int channelId, string auditUser, string auditCoSign, ChannelType channelType)
         {
             var config = new DifferentialPressureCalibrationConfig();
-            // ChannelNumber is not set on this config, unlike the other calibration getters.
+            config.ChannelNumber = channelId;
             config.ChannelType = (CalibrationChannelTypes)channelType;
             config.HardwareSerial = GetCalibrationStringField(sensor.ID, channelId, SynergyCalibrationField.HardwareSerialNumber);
             // The same rounding is used here as for the linear offset, so the DP offset is rounded

@@ -28,6 +28,7 @@ namespace SynergyService
         private readonly HttpListener listener = new HttpListener();
         private readonly string basePath;
         private Thread thread;
+        private volatile bool stopped;
 
         /// <summary>
         /// The store the service answers from and writes to.
@@ -68,6 +69,7 @@ namespace SynergyService
         /// </summary>
         public void Stop()
         {
+            stopped = true;
             listener.Close();
             thread.Join();
         }
@@ -92,7 +94,7 @@ namespace SynergyService
                 {
                     context = listener.GetContext();
                 }
-                catch (Exception) when (!listener.IsListening)
+                catch (Exception) when (stopped)
                 {
                     return;
                 }
