@@ -143,7 +143,7 @@ namespace Tests
         {
             var model = new SynergyTaskModel(admin, url);
 
-            model.UpdateThermisterCalibration(new ThreePointCalibrationConfig { HardwareSerial = "TH-0009", CalH = 41, LoadResistance = 10.5 }, "admin", "qa", "Cold room 1", 1, 1001, 0, "THERMISTOR");
+            Assert.True(model.UpdateThermisterCalibration(new ThreePointCalibrationConfig { HardwareSerial = "TH-0009", CalH = 41, LoadResistance = 10.5 }, "admin", "qa", "Cold room 1", 1, 1001, 0, "THERMISTOR"));
             model.UpdateHumidityCalibration(new ThreePointCalibrationConfig { RawL = 410 }, "admin", null, "Cold room 1", 1, 1001, 1, "HUMIDITY");
             model.UpdateDeafultCalibration(new LinearCalibrationConfig { Offset = 4, Gain = 2 }, "admin", null, "Cold room 1", 1, 1001, 2, "LINEAR");
             Assert.Equal(new float?[] { 4, 2 }, new[] { Stored(1, 3, "Offset").Value, Stored(1, 3, "Gain").Value });
@@ -281,6 +281,19 @@ namespace Tests
             var linear = new LinearCalibrationModel(1, 1001, 1);
             linear.FromXml(channels[1]);
             Assert.Equal(new[] { 2f, 1.5f }, new[] { linear.Offset, linear.Gain });
+
+            // Alarm limits are written the same way under a culture with a decimal comma.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                new ThermisterCalibrationModel(1, 1001, 3) { LowAlarm = -2.5f }.AppendXml(ref doc);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal("-2.5", doc.SelectSingleNode("//Channel[@id='3']/LowAlarm").InnerText);
         }
 
         [Fact]
@@ -364,6 +377,7 @@ namespace Tests
             Assert.Null(model.GetCalData(new List<int> { 1 }));
             Assert.False(model.UpdateCalibrationDueDate(new List<int> { 1 }));
             Assert.False(model.InsertSensorData(new TaskSensorData { ID = 1 }, new SensorChannelData[0]));
+            Assert.False(model.UpdateThermisterCalibration(new ThreePointCalibrationConfig(), "admin", null, "Cold room 1", 1, 1001, 0, "THERMISTOR"));
             Assert.Throws<WebException>(() => new MainDisplayModel(url).SetCalibrationMode(Credentials("admin", "wrong"), 1, true));
             Assert.Empty(service.Data.Uploads);
         }

@@ -55,8 +55,8 @@ namespace Synergy.Management.Model
             channelType.InnerText = ChannelTypeName;
             // The conditional mixes float and double, so the whole expression is a double.
             // NullMarker 3.0e+38 is still below the float maximum of about 3.4e+38.
-            channelHigh.InnerXml = (HighAlarm.HasValue ? HighAlarm.Value : NullMarker).ToString();
-            channelLow.InnerXml = (LowAlarm.HasValue ? LowAlarm.Value : NullMarker).ToString();
+            channelHigh.InnerXml = (HighAlarm.HasValue ? HighAlarm.Value : NullMarker).ToString(CultureInfo.InvariantCulture);
+            channelLow.InnerXml = (LowAlarm.HasValue ? LowAlarm.Value : NullMarker).ToString(CultureInfo.InvariantCulture);
 
             channelElement.Attributes.Append(channelIDAttribute);
             channelElement.AppendChild(channelType);

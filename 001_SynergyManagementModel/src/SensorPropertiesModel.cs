@@ -82,8 +82,11 @@ namespace Synergy.Management.Model
 
 				return DeSerializeJSON<TResponse>(responseText);
 			}
-			catch (WebException)
+			catch (WebException ex)
 			{
+				// An error status still carries a response, which must be closed to free the connection.
+				if (ex.Response != null)
+					ex.Response.Close();
 				return default(TResponse);
 			}
 			catch (SerializationException)
@@ -115,11 +118,15 @@ namespace Synergy.Management.Model
 
 			var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 			var streamReader = httpWebResponse.GetResponseStream();
-			var instance = (TResponse)responseSerializer.ReadObject(streamReader);
-			streamReader.Close();
-			httpWebResponse.Close();
-
-			return instance;
+			try
+			{
+				return (TResponse)responseSerializer.ReadObject(streamReader);
+			}
+			finally
+			{
+				streamReader.Close();
+				httpWebResponse.Close();
+			}
 		}
 
 		/// <summary>
@@ -709,9 +716,9 @@ namespace Synergy.Management.Model
 		{
 			Credentials = credentials;
 			Sensors = data;
-			// The date is sent as an ISO-style string, e.g. 2 March 2024 becomes "2024-03-02"; the
-			// format uses the current culture's calendar.
-			NewCalibrationDate = dateTime.ToString("yyyy-MM-dd");
+			// The date is sent as an ISO-style string, e.g. 2 March 2024 becomes "2024-03-02", in
+			// the Gregorian calendar whatever the current culture.
+			NewCalibrationDate = dateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}
 

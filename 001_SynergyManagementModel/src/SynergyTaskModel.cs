@@ -680,7 +680,7 @@ namespace Synergy.Management.Model
         /// <param name="txId"></param>
         /// <param name="channelId"></param>
         /// <param name="channelTypeName"></param>
-        public void UpdateThermisterCalibration(ThreePointCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
+        public bool UpdateThermisterCalibration(ThreePointCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
         {
             var list = new List<CalibrationField>();
             // The hardware serial is sent in the string slot with no numeric value. All other
@@ -694,9 +694,7 @@ namespace Synergy.Management.Model
             list.Add(new CalibrationField(SynergyCalibrationField.LowRaw, (float)config.RawL));
             list.Add(new CalibrationField(SynergyCalibrationField.LoadResK, (float)config.LoadResistance));
 
-            // The result of UpdateCalibration is thrown away, so callers of these update methods
-            // cannot tell whether the server accepted the change.
-            UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
+            return UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
         }
 
         /// <summary>
@@ -710,7 +708,7 @@ namespace Synergy.Management.Model
         /// <param name="txId"></param>
         /// <param name="channelId"></param>
         /// <param name="channelTypeName"></param>
-        public void UpdateHumidityCalibration(ThreePointCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
+        public bool UpdateHumidityCalibration(ThreePointCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
         {
             var list = new List<CalibrationField>();
             list.Add(new CalibrationField(SynergyCalibrationField.HardwareSerialNumber, null, config.HardwareSerial));
@@ -721,7 +719,7 @@ namespace Synergy.Management.Model
             list.Add(new CalibrationField(SynergyCalibrationField.MidRaw, (float)config.RawM));
             list.Add(new CalibrationField(SynergyCalibrationField.LowRaw, (float)config.RawL));
 
-            UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
+            return UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
         }
 
         /// <summary>
@@ -735,7 +733,7 @@ namespace Synergy.Management.Model
         /// <param name="txId"></param>
         /// <param name="channelId"></param>
         /// <param name="channelTypeName"></param>
-        public void UpdatePlatinumCalibration(PlatinumCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
+        public bool UpdatePlatinumCalibration(PlatinumCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
         {
             var list = new List<CalibrationField>();
             list.Add(new CalibrationField(SynergyCalibrationField.HardwareSerialNumber, null, config.HardwareSerial));
@@ -750,7 +748,7 @@ namespace Synergy.Management.Model
             list.Add(new CalibrationField(SynergyCalibrationField.CoefB, (float)config.CoffB));
             list.Add(new CalibrationField(SynergyCalibrationField.CoefC, (float)config.CoffC));
 
-            UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
+            return UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
         }
 
         /// <summary>
@@ -764,14 +762,14 @@ namespace Synergy.Management.Model
         /// <param name="txId"></param>
         /// <param name="channelId"></param>
         /// <param name="channelTypeName"></param>
-        public void UpdateDeafultCalibration(LinearCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
+        public bool UpdateDeafultCalibration(LinearCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
         {
             var list = new List<CalibrationField>();
             list.Add(new CalibrationField(SynergyCalibrationField.HardwareSerialNumber, null, config.HardwareSerial));
             list.Add(new CalibrationField(SynergyCalibrationField.Offset, (float)config.Offset));
             list.Add(new CalibrationField(SynergyCalibrationField.Gain, (float)config.Gain));
 
-            UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
+            return UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
         }
 
         /// <summary>
@@ -785,14 +783,14 @@ namespace Synergy.Management.Model
         /// <param name="txId"></param>
         /// <param name="channelId"></param>
         /// <param name="channelTypeName"></param>
-        public void UpdateDeafultCalibration(LuxCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
+        public bool UpdateDeafultCalibration(LuxCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
         {
             var list = new List<CalibrationField>();
             list.Add(new CalibrationField(SynergyCalibrationField.HardwareSerialNumber, null, config.HardwareSerial));
             list.Add(new CalibrationField(SynergyCalibrationField.Offset, (float)config.Offset));
             list.Add(new CalibrationField(SynergyCalibrationField.Gain, (float)config.Gain));
 
-            UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
+            return UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
         }
 
         /// <summary>
@@ -806,14 +804,14 @@ namespace Synergy.Management.Model
         /// <param name="user"></param>
         /// <param name="coUser"></param>
         /// <param name="channelTypeName"></param>
-        public void UpdateDeafultCalibration(UvCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
+        public bool UpdateDeafultCalibration(UvCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
         {
             var list = new List<CalibrationField>();
             list.Add(new CalibrationField(SynergyCalibrationField.HardwareSerialNumber, null, config.HardwareSerial));
             list.Add(new CalibrationField(SynergyCalibrationField.Offset, (float)config.Offset));
             list.Add(new CalibrationField(SynergyCalibrationField.Gain, (float)config.Gain));
 
-            UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
+            return UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
         }
 
         /// <summary>
@@ -827,7 +825,7 @@ namespace Synergy.Management.Model
         /// <param name="txId"></param>
         /// <param name="channelId"></param>
         /// <param name="channelTypeName"></param>
-        public void UpdateThermocoupleCalibration(PrecisionThermocoupleCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
+        public bool UpdateThermocoupleCalibration(PrecisionThermocoupleCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
         {
             var list = new List<CalibrationField>();
             list.Add(new CalibrationField(SynergyCalibrationField.HardwareSerialNumber, null, config.HardwareSerial));
@@ -841,7 +839,7 @@ namespace Synergy.Management.Model
             list.Add(new CalibrationField(SynergyCalibrationField.MeasuredMid, (float)config.MeasuredM));
             list.Add(new CalibrationField(SynergyCalibrationField.MeasuredLow, (float)config.MeasuredL));
 
-            UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
+            return UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
         }
 
         /// <summary>
@@ -855,7 +853,7 @@ namespace Synergy.Management.Model
         /// <param name="txId"></param>
         /// <param name="channelId"></param>
         /// <param name="channelTypeName"></param>
-        public void UpdateDPCalibration(DifferentialPressureCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
+        public bool UpdateDPCalibration(DifferentialPressureCalibrationConfig config, string user, string coUser, string sensorName, int sensorId, int txId, int channelId, string channelTypeName)
         {
             var list = new List<CalibrationField>();
             list.Add(new CalibrationField(SynergyCalibrationField.HardwareSerialNumber, null, config.HardwareSerial));
@@ -874,7 +872,7 @@ namespace Synergy.Management.Model
             list.Add(new CalibrationField(SynergyCalibrationField.ZeroOffset_28C, (float)config.ZeroOffset9));
             list.Add(new CalibrationField(SynergyCalibrationField.ZeroOffset_30C, (float)config.ZeroOffset10));
 
-            UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
+            return UpdateCalibration(sensorId, txId, sensorName, channelId, channelTypeName, user, coUser, list);
         }
 
         /// <summary>
@@ -1061,7 +1059,7 @@ namespace Synergy.Management.Model
         public bool InsertSensorDataAuditEntry(TaskSensorData sensor, string auditUser, string auditCoSignUser, int total, DateTime? from, DateTime? to)
         {
             // Do audit entry
-            if (auditUser == null)
+            if (String.IsNullOrEmpty(auditUser))
                 auditUser = LocalisationResourceManager.GetString("AutomatedActivity");
 
             // Text = "Merged\n" + "Name=%s, SN=%s\n" + "Total=%d Rows From=%s To=%s";
