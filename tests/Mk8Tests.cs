@@ -238,9 +238,12 @@ namespace Tests
             List<int> reported = new List<int>();
 
             humidity.CalH = 95;
+            humidity.HardwareSerial = "HU-0001-2026-REV-B";
             Assert.True((await device.SetCalibration(Serial, humidity, new Progress(reported))).Result);
 
-            Assert.Equal(95, ((ThreePointCalibrationConfig)await ReadCalibration(Mk8ChannelTypes.Humidity, 1)).CalH);
+            ThreePointCalibrationConfig written = (ThreePointCalibrationConfig)await ReadCalibration(Mk8ChannelTypes.Humidity, 1);
+            Assert.Equal(95, written.CalH);
+            Assert.Equal("HU-0001-2026-REV", written.HardwareSerial);
             Assert.Equal(beforeTable, await ReadFlash(1, 16384, 136));
             Assert.Equal(afterRecord, await ReadFlash(1, 33040, 112));
             Assert.Equal(100, reported.Last());
@@ -248,15 +251,40 @@ namespace Tests
         }
 
         [Fact]
-        public async Task LinearLuxUvAndDigitalCalibrationsReadBackWhatWasWritten()
+        public async Task SetCalibrationOneBytePastAPageStartKeepsTheByteBefore()
+        {
+            ThreePointCalibrationConfig thermistor = (ThreePointCalibrationConfig)await ReadCalibration(Mk8ChannelTypes.Thermistor, 0);
+            ThreePointCalibrationConfig humidity = (ThreePointCalibrationConfig)await ReadCalibration(Mk8ChannelTypes.Humidity, 1);
+            LinearCalibrationConfig linear = (LinearCalibrationConfig)await ReadCalibration(Mk8ChannelTypes.Linear, 2);
+            byte[] table = new SelmetraDataHandler().CreateCalibrationTables(thermistor);
+            byte[] before = await ReadFlash(1, 16384, 1);
+
+            // One channel, its display table at 16385.
+            thermistor.DisplayTablePointer = 16385;
+            Assert.True((await device.SetCalibration(Serial, thermistor)).Result);
+            Assert.Equal(before, await ReadFlash(1, 16384, 1));
+            Assert.Equal(SelmetraDataHandler.GetSubArray(table, 0, 16), await ReadFlash(1, 16385, 16));
+
+            // Every channel, channel 0's display table moved to 1.
+            before = await ReadFlash(1, 0, 1);
+            ChannelPage page = (await device.GetLoggingSetup(Serial)).Result.ChannelPages[0];
+            page.SetupA.DisplayTablePointer = 1;
+            Assert.True((await device.SetAlarmValues(Serial, 128, 0, page)).Result);
+            Assert.True((await device.SetCalibration(Serial, new List<ChannelCalibrationData> { thermistor, humidity, linear })).Result);
+            Assert.Equal(before, await ReadFlash(1, 0, 1));
+            Assert.Equal(SelmetraDataHandler.GetSubArray(table, 0, 16), await ReadFlash(1, 1, 16));
+        }
+
+        [Fact]
+        public async Task LinearLuxUvDigitalAndPlatinumCalibrationsReadBackWhatWasWritten()
         {
             LinearCalibrationConfig linear = (LinearCalibrationConfig)await ReadCalibration(Mk8ChannelTypes.Linear, 2);
             Assert.Equal(new[] { "Pressure", "kPa", "1" }, new[] { linear.Title.TrimEnd('\0'), linear.Units.TrimEnd('\0'), linear.DecimalPlace.ToString() });
             linear.Title = "Flow";
-            linear.Units = "L/s";
+            linear.Units = "m³/s";
             linear.DecimalPlace = 2;
             LinearCalibrationConfig writtenLinear = (LinearCalibrationConfig)await WriteAndReadBack(linear, Mk8ChannelTypes.Linear);
-            Assert.Equal(new[] { "Flow", "L/s", "2" }, new[] { writtenLinear.Title.TrimEnd('\0'), writtenLinear.Units.TrimEnd('\0'), writtenLinear.DecimalPlace.ToString() });
+            Assert.Equal(new[] { "Flow", "m³/s", "2" }, new[] { writtenLinear.Title.TrimEnd('\0'), writtenLinear.Units.TrimEnd('\0'), writtenLinear.DecimalPlace.ToString() });
 
             // Every type but the precision thermocouple has a display table of the same size, so
             // each record lands where the linear channel's setup points.
@@ -268,6 +296,9 @@ namespace Tests
 
             DigitalCalibrationConfig digital = (DigitalCalibrationConfig)await WriteAndReadBack(new DigitalCalibrationConfig { ChannelType = CalibrationChannelTypes.Digital, HighAlarm = 500, LowAlarm = 20 }, Mk8ChannelTypes.Digital);
             Assert.Equal(new[] { 500, 20 }, new[] { digital.HighAlarm, digital.LowAlarm });
+
+            PlatinumCalibrationConfig platinum = (PlatinumCalibrationConfig)await WriteAndReadBack(new PlatinumCalibrationConfig { ChannelType = CalibrationChannelTypes.PT100, HighAlarm = 150, LowAlarm = -40, CalH = 100, RawH = 3000 }, Mk8ChannelTypes.Platinum);
+            Assert.Equal(new[] { 150, -40 }, new[] { platinum.HighAlarm, platinum.LowAlarm });
         }
 
         [Fact]
@@ -276,12 +307,14 @@ namespace Tests
             ThreePointCalibrationConfig thermistor = (ThreePointCalibrationConfig)await ReadCalibration(Mk8ChannelTypes.Thermistor, 0);
             thermistor.CalH = 45;
             thermistor.LoadResistance = 12;
+            thermistor.LowAlarm = -10;
 
             Assert.True((await device.SetThreePointCalibration(Serial, thermistor)).Result);
 
             ThreePointCalibrationConfig written = (ThreePointCalibrationConfig)await ReadCalibration(Mk8ChannelTypes.Thermistor, 0);
             Assert.Equal(45, written.CalH);
             Assert.Equal(12, written.LoadResistance);
+            Assert.Equal(-10, written.LowAlarm);
         }
 
         [Fact]
@@ -301,7 +334,7 @@ namespace Tests
             List<ChannelCalibrationData> calibrations = new List<ChannelCalibrationData>();
             for (int channel = 0; channel < 2; channel++)
             {
-                calibrations.Add(new PrecisionThermocoupleCalibrationConfig { ChannelNumber = channel, ChannelType = CalibrationChannelTypes.PrecisionTc, HardwareSerial = "", CountAt0 = 100 + channel, CountAtHigh = 4100, uvCalibration = 1234, CalL = 0, CalM = 50, CalH = 100, MeasuredL = 0.1, MeasuredM = 50.2, MeasuredH = 99.9 });
+                calibrations.Add(new PrecisionThermocoupleCalibrationConfig { ChannelNumber = channel, ChannelType = CalibrationChannelTypes.PrecisionTc, HardwareSerial = "", LowAlarm = -20, CountAt0 = 100 + channel, CountAtHigh = 4100, uvCalibration = 1234, CalL = 0, CalM = 50, CalH = 100, MeasuredL = 0.1, MeasuredM = 50.2, MeasuredH = 99.9 });
             }
 
             Assert.True((await device.SetCalibration(Serial, calibrations)).Result);
@@ -312,12 +345,19 @@ namespace Tests
                 Assert.Equal(100 + channel, written.CountAt0);
                 Assert.Equal(4100, written.CountAtHigh);
                 Assert.Equal(99.9, written.MeasuredH);
+                Assert.Equal(-20, written.LowAlarm);
+                Assert.Equal(2 + channel, written.DisplayTableEeprom);
             }
 
             // Display tables are 16384 floats from raw -8192; raw 100 on channel 0 reads 0 degrees.
             Assert.Equal(0f, BitConverter.ToSingle(await ReadFlash(2, (8192 + 100) * 4, 4), 0));
             Assert.Equal(0f, BitConverter.ToSingle(await ReadFlash(3, (8192 + 101) * 4, 4), 0));
             Assert.Equal(afterBlockBefore, await ReadFlash(0, 1808, 112));
+
+            // With slot B hidden only channel 0 is written, though both calibrations are passed.
+            page.SetupB.Configuration = ChannelConfiguration.HiddenChannel;
+            Assert.True((await device.SetAlarmValues(Serial, 128, 0, page)).Result);
+            Assert.True((await device.SetCalibration(Serial, calibrations)).Result);
         }
 
         [Fact]

@@ -29,13 +29,13 @@ namespace Selmetra.MK8
         {
             this.ChannelNumber = channelNumber;
             this.ChannelType = (CalibrationChannelTypes)data[0];
-            // Alarms are 16-bit little-endian, low byte first: data[1]=0x2C, data[2]=0x01 gives
-            // 300. They are never sign-extended, so the range is 0 to 65535.
-            this.HighAlarm = (data[2] << 8) + data[1];
-            this.LowAlarm = (data[4] << 8) + data[3];
+            // Alarms are signed 16-bit little-endian, low byte first: data[1]=0x2C, data[2]=0x01
+            // gives 300, and 0xFFF6 gives -10 for a sub-zero alarm.
+            this.HighAlarm = BitConverter.ToInt16(data, 1);
+            this.LowAlarm = BitConverter.ToInt16(data, 3);
             // Any trailing zero bytes in the serial area are decoded as '\0' characters and kept
             // in the string.
-            this.HardwareSerial = System.Text.Encoding.UTF8.GetString(data, 5, 15);
+            this.HardwareSerial = System.Text.Encoding.UTF8.GetString(data, 5, 16);
                         
             this.CalH = BitConverter.ToDouble(data, 21);
             this.CalM = BitConverter.ToDouble(data, 29);
@@ -128,16 +128,12 @@ namespace Selmetra.MK8
         public Double MeasuredM { get; set; }
         public Double MeasuredL { get; set; }
 
-        /// <summary>
-        /// This sets neither DisplayTableEeprom nor DisplayTablePointer, so those keep whatever
-        /// values they had before.
-        /// </summary>
         public void Deserialize(byte[] data, Int32 displayEeprom, Int32 displayPointer, Int32 channelNumber)
         {
             this.ChannelNumber = channelNumber;
             this.ChannelType = (CalibrationChannelTypes)data[0];
-            this.HighAlarm = (data[2] << 8) + data[1];
-            this.LowAlarm = (data[4] << 8) + data[3];
+            this.HighAlarm = BitConverter.ToInt16(data, 1);
+            this.LowAlarm = BitConverter.ToInt16(data, 3);
             this.HardwareSerial = System.Text.Encoding.UTF8.GetString(data, 5, 16);
 
             // Counts are signed 16-bit values, and each cast in Serialize wraps anything outside
@@ -152,6 +148,8 @@ namespace Selmetra.MK8
             this.MeasuredH = BitConverter.ToDouble(data, 51);
             this.MeasuredM = BitConverter.ToDouble(data, 59);
             this.MeasuredL = BitConverter.ToDouble(data, 67);
+            this.DisplayTableEeprom = displayEeprom;
+            this.DisplayTablePointer = displayPointer;
         }
 
         public System.Collections.Generic.List<byte> Serialize(PrecisionThermocoupleCalibrationConfig data)
@@ -212,10 +210,8 @@ namespace Selmetra.MK8
             this.ChannelType = (CalibrationChannelTypes)data[0];
             this.HighAlarm = (data[2] << 8) + data[1];
             this.LowAlarm = (data[4] << 8) + data[3];
-            this.HardwareSerial = System.Text.Encoding.UTF8.GetString(data, 5, 15);
-            // Only the low two bytes of the four-byte Offset field are read, so values outside the
-            // Int16 range do not survive the round trip.
-            this.Offset = BitConverter.ToInt16(data, 21);
+            this.HardwareSerial = System.Text.Encoding.UTF8.GetString(data, 5, 16);
+            this.Offset = BitConverter.ToInt32(data, 21);
             this.Gain = BitConverter.ToDouble(data, 25);
             this.RefTemp = BitConverter.ToDouble(data, 33);
             this.ZeroOffset0 = BitConverter.ToInt16(data, 41);
@@ -299,7 +295,7 @@ namespace Selmetra.MK8
             this.ChannelType = (CalibrationChannelTypes)data[0];
             this.HighAlarm = (data[2] << 8) + data[1];
             this.LowAlarm = (data[4] << 8) + data[3];
-            this.HardwareSerial = System.Text.Encoding.UTF8.GetString(data, 5, 15);
+            this.HardwareSerial = System.Text.Encoding.UTF8.GetString(data, 5, 16);
             this.DisplayTableEeprom = displayEeprom;
             this.DisplayTablePointer = displayPointer;
         }

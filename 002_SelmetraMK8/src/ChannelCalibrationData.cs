@@ -109,16 +109,16 @@ namespace Selmetra.MK8
         public double LoadResistance { get; set; }
 
         /// <summary>
-        /// Reads the serial as 15 bytes from offset 5, while Serialize writes 16; the doubles start
-        /// at 21.
+        /// Reads the alarms as the signed 16-bit values Serialize writes, then the 16-byte serial
+        /// from offset 5; the doubles start at 21.
         /// </summary>
         public void Deserialize(byte[] data, int displayEeprom, int displayPointer, int channelNumber)
         {
             ChannelNumber = channelNumber;
             ChannelType = (CalibrationChannelTypes)data[0];
-            HighAlarm = (int)(data[2] << 8) + data[1];
-            LowAlarm = (int)(data[4] << 8) + data[3];
-            HardwareSerial = Encoding.UTF8.GetString(data, 5, 15);
+            HighAlarm = BitConverter.ToInt16(data, 1);
+            LowAlarm = BitConverter.ToInt16(data, 3);
+            HardwareSerial = Encoding.UTF8.GetString(data, 5, 16);
             CalH = BitConverter.ToDouble(data, 21);
             CalM = BitConverter.ToDouble(data, 29);
             CalL = BitConverter.ToDouble(data, 37);
@@ -141,19 +141,15 @@ namespace Selmetra.MK8
             result.Add((byte)data.ChannelType);
             result.AddRange(BitConverter.GetBytes((short)data.HighAlarm));
             result.AddRange(BitConverter.GetBytes((short)data.LowAlarm));
-            // A serial longer than 16 characters writes no bytes at all here, shifting every later
-            // field.
+            // The serial always takes 16 bytes: a longer encoding is cut to 16 bytes.
             if (data.HardwareSerial != null)
             {
-                if (data.HardwareSerial.Length <= 16)
-                {
-                    // Pads by encoded byte count, so multi-byte UTF-8 characters are accounted for
-                    // correctly.
-                    List<byte> temp = Encoding.UTF8.GetBytes(data.HardwareSerial).ToList();
-                    while (temp.Count() < 16)
-                        temp.Add((byte)0);
-                    result.AddRange(temp);
-                }
+                // Pads by encoded byte count, so multi-byte UTF-8 characters are accounted for
+                // correctly.
+                List<byte> temp = Encoding.UTF8.GetBytes(data.HardwareSerial).Take(16).ToList();
+                while (temp.Count() < 16)
+                    temp.Add((byte)0);
+                result.AddRange(temp);
             }
             else
             {
@@ -196,8 +192,8 @@ namespace Selmetra.MK8
             HighAlarm = (data[2] << 8) + data[1];
             LowAlarm = (data[4] << 8) + data[3];
             HardwareSerial = Encoding.UTF8.GetString(data, 5, 16);
-            Offset = BitConverter.ToInt16(data, 21);
-            // Gain is read from offset 25 because Serialize writes Offset as a 4-byte int at 21.
+            // Offset is the 4-byte int that Serialize writes at 21, so Gain is read from 25.
+            Offset = BitConverter.ToInt32(data, 21);
             Gain = BitConverter.ToDouble(data, 25);
             Title = Encoding.UTF8.GetString(data, 33, 16);
             Units = Encoding.UTF8.GetString(data, 49, 16);
@@ -214,39 +210,38 @@ namespace Selmetra.MK8
             result.Add((byte)(data.HighAlarm >> 8));
             result.Add((byte)data.LowAlarm);
             result.Add((byte)(data.LowAlarm >> 8));
-            // Padding uses character count, so non-ASCII text encodes to more bytes and shifts
-            // later fields; text longer than 16 becomes 16 zero bytes. A null serial, title or
-            // units throws.
-            if (data.HardwareSerial.Length == 16)
+            // Each text takes 16 bytes, padded or cut by its encoded byte count. A null serial,
+            // title or units throws.
+            if (Encoding.UTF8.GetByteCount(data.HardwareSerial) == 16)
                 result.AddRange(Encoding.UTF8.GetBytes(data.HardwareSerial));
-            else if (data.HardwareSerial.Length < 16)
+            else if (Encoding.UTF8.GetByteCount(data.HardwareSerial) < 16)
             {
                 result.AddRange(Encoding.UTF8.GetBytes(data.HardwareSerial));
-                result.AddRange(new byte[16 - data.HardwareSerial.Length]);
+                result.AddRange(new byte[16 - Encoding.UTF8.GetByteCount(data.HardwareSerial)]);
             }
             else
-                result.AddRange(new byte[16]);
+                result.AddRange(Encoding.UTF8.GetBytes(data.HardwareSerial).Take(16));
             // Offset is an int, so this writes 4 bytes, not 2.
             result.AddRange(BitConverter.GetBytes(data.Offset));
             result.AddRange(BitConverter.GetBytes(data.Gain));
-            if (data.Title.Length == 16)
+            if (Encoding.UTF8.GetByteCount(data.Title) == 16)
                 result.AddRange(Encoding.UTF8.GetBytes(data.Title));
-            else if (data.Title.Length < 16)
+            else if (Encoding.UTF8.GetByteCount(data.Title) < 16)
             {
                 result.AddRange(Encoding.UTF8.GetBytes(data.Title));
-                result.AddRange(new byte[16 - data.Title.Length]);
+                result.AddRange(new byte[16 - Encoding.UTF8.GetByteCount(data.Title)]);
             }
             else
-                result.AddRange(new byte[16]);
-            if (data.Units.Length == 16)
+                result.AddRange(Encoding.UTF8.GetBytes(data.Title).Take(16));
+            if (Encoding.UTF8.GetByteCount(data.Units) == 16)
                 result.AddRange(Encoding.UTF8.GetBytes(data.Units));
-            else if (data.Units.Length < 16)
+            else if (Encoding.UTF8.GetByteCount(data.Units) < 16)
             {
                 result.AddRange(Encoding.UTF8.GetBytes(data.Units));
-                result.AddRange(new byte[16 - data.Units.Length]);
+                result.AddRange(new byte[16 - Encoding.UTF8.GetByteCount(data.Units)]);
             }
             else
-                result.AddRange(new byte[16]);
+                result.AddRange(Encoding.UTF8.GetBytes(data.Units).Take(16));
             result.Add(data.DecimalPlace);
             // Pads to the same fixed 133-byte record as the other calibration types.
             while (result.Count < 133)

@@ -677,14 +677,14 @@ namespace Selmetra.MK8
 
                 // Empty start or end padding adds nothing. The block is placed in order: leading
                 // bytes, new data, trailing bytes.
-                if (pageStart.Count > 1)
+                if (pageStart.Count > 0)
                 {
                     dataArgs.AddRange(pageStart);
                 }
 
                 dataArgs.AddRange(tempDataArgs);
 
-                if (pageEnd.Count > 1)
+                if (pageEnd.Count > 0)
                 {
                     dataArgs.AddRange(pageEnd);
                 }
@@ -791,14 +791,14 @@ namespace Selmetra.MK8
 
             dataArgs.AddRange(args);
 
-            if (pageStart.Count > 1)
+            if (pageStart.Count > 0)
             {
                 dataArgs.AddRange(pageStart);
             }
 
             dataArgs.AddRange(tempDataArgs);
 
-            if (pageEnd.Count > 1)
+            if (pageEnd.Count > 0)
             {
                 dataArgs.AddRange(pageEnd);
             }
@@ -831,20 +831,35 @@ namespace Selmetra.MK8
                 SelmetraDataHandler dataHandler = new SelmetraDataHandler();
 
                 List<byte> dataArgs = new List<byte>();
+                List<byte> tempDataArgs = new List<byte>();
 
                 MK8WriteToFlash mk8WriteToFlash = new MK8WriteToFlash();
 
-                readArgs = new byte[] { allPages.ChannelPages[0].SetupA.DisplayTableEEPROM,
-                                            (byte)((allPages.ChannelPages[0].SetupA.DisplayTablePointer & 0xFF00) >> 8),   //Pointer MSB
-                                            (byte)(allPages.ChannelPages[0].SetupA.DisplayTablePointer & 0xFF),   //Pointer LSB
-                                            64, //Length MSB
-                                            128 }; //Length LSB
+                tempDataArgs.AddRange(dataHandler.CreateCalibrationTables(calibration));
+                tempDataArgs.AddRange(calibration.Serialize(calibration));
+
+                tempDataArgs.AddRange(new byte[] { 255, 255, 255 });
+
+                // The write covers whole 128-byte pages: the pages it touches are read first, so
+                // the bytes before and after the calibration are written back unchanged.
+                DeviceSetupChannelRecord channelPage = allPages.ChannelPages[0].SetupA;
+                int startPointer = (channelPage.DisplayTablePointer / 128) * 128;
+                int pageCount = (channelPage.DisplayTablePointer - startPointer + tempDataArgs.Count + 127) / 128;
+                MK8Result<byte[]> pages = await mk8ReadFromFlash.DoTask(serialNumber, new byte[] { channelPage.DisplayTableEEPROM, (byte)(startPointer >> 8), (byte)startPointer, (byte)((pageCount * 128) >> 8), (byte)(pageCount * 128) });
+                if (!pages.IsValid)
+                {
+                    return new MK8Result<bool> { Result = false, IsValid = false };
+                }
+                tempDataArgs.CopyTo(pages.Result, channelPage.DisplayTablePointer - startPointer);
+
+                readArgs = new byte[] { channelPage.DisplayTableEEPROM,
+                                            (byte)((startPointer & 0xFF00) >> 8),   //Pointer MSB
+                                            (byte)(startPointer & 0xFF),   //Pointer LSB
+                                            (byte)((pageCount & 0xFF00) >> 8), //Length MSB
+                                            (byte)(pageCount & 0xFF) }; //Length LSB
 
                 dataArgs.AddRange(readArgs);
-                dataArgs.AddRange(dataHandler.CreateCalibrationTables(calibration));
-                dataArgs.AddRange(calibration.Serialize(calibration));
-
-                dataArgs.AddRange(new byte[] { 255, 255, 255 });
+                dataArgs.AddRange(pages.Result);
 
                 MK8Result<bool> result = await mk8WriteToFlash.DoTask(serialNumber, dataArgs.ToArray());
 
@@ -1021,16 +1036,16 @@ namespace Selmetra.MK8
                     }
                 }
 
-                // Success needs the offset write to be valid and each display table write to
-                // report true. A list with zero entries is reported as invalid.
-                if (channelCount == 1)
+                // Success needs the offset write to be valid and each display table written to
+                // report true. When no display table was written the result is invalid.
+                if (displayTableWriteResults.Count == 1)
                 {
                     if (firstEepromResult.IsValid && displayTableWriteResults[0])
                     {
                         return new MK8Result<bool> { Result = true, IsValid = true };
                     }
                 }
-                else if (channelCount > 1)
+                else if (displayTableWriteResults.Count > 1)
                 {
                     if (firstEepromResult.IsValid && displayTableWriteResults[0] && displayTableWriteResults[1])
                     {
