@@ -285,7 +285,7 @@ namespace Selmetra.MK8
     /// <summary>
     /// Reply data: the three bytes read by CurrentClampConfiguration.
     /// </summary>
-    public class MMK8GetCurrentClampConfig : MK8Command
+    public class MK8GetCurrentClampConfig : MK8Command
     {
         public async Task<MK8Result<byte[]>> DoTask(string serialNumber)
         {
@@ -293,7 +293,7 @@ namespace Selmetra.MK8
         }
     }
 
-    public class MMK8SetCurrentClampConfig : MK8Command
+    public class MK8SetCurrentClampConfig : MK8Command
     {
         public async Task<MK8Result<bool>> DoTask(string serialNumber, byte[] args)
         {

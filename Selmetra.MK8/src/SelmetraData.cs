@@ -260,7 +260,7 @@ namespace Selmetra.MK8
 
         public async Task<MK8Result<CurrentClampConfiguration>> GetCurrentClampConfiguration(string serialNumber)
         {
-            MMK8GetCurrentClampConfig mk8GetCurrentClampConfig = new MMK8GetCurrentClampConfig();
+            MK8GetCurrentClampConfig mk8GetCurrentClampConfig = new MK8GetCurrentClampConfig();
 
             MK8Result<byte[]> deviceCurrentClampData = await mk8GetCurrentClampConfig.DoTask(serialNumber);
 
@@ -276,7 +276,7 @@ namespace Selmetra.MK8
 
         public async Task<MK8Result<bool>> SetCurrentClampConfiguration(string serialNumber, CurrentClampConfiguration ccConfig)
         {
-            MMK8SetCurrentClampConfig mk8SetCurrentClampConfig = new MMK8SetCurrentClampConfig();
+            MK8SetCurrentClampConfig mk8SetCurrentClampConfig = new MK8SetCurrentClampConfig();
 
             List<byte> configData = ccConfig.Serialize(ccConfig);
 
