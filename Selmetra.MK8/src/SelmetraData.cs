@@ -292,8 +292,8 @@ namespace Selmetra.MK8
 
         public async Task<MK8Result<byte[]>> GetLightIndicatorSetup(string serial)
         {
-            MK8GetLightIndicatorSetup mk8GetCalibration = new MK8GetLightIndicatorSetup();
-            MK8Result<byte[]> deviceLightIndicatorData = await mk8GetCalibration.DoTask(serial);
+            MK8GetLightIndicatorSetup mk8GetLightIndicatorSetup = new MK8GetLightIndicatorSetup();
+            MK8Result<byte[]> deviceLightIndicatorData = await mk8GetLightIndicatorSetup.DoTask(serial);
 
             if (deviceLightIndicatorData.IsValid)
             {
@@ -305,8 +305,8 @@ namespace Selmetra.MK8
 
         public async Task<MK8Result<bool>> SetLightIndicatorSetup(string serial, byte[] args)
         {
-            MK8SetLightIndicatorSetup mk8GetCalibration = new MK8SetLightIndicatorSetup();
-            MK8Result<bool> deviceLightIndicatorData = await mk8GetCalibration.DoTask(serial, args);
+            MK8SetLightIndicatorSetup mk8SetLightIndicatorSetup = new MK8SetLightIndicatorSetup();
+            MK8Result<bool> deviceLightIndicatorData = await mk8SetLightIndicatorSetup.DoTask(serial, args);
 
             if (deviceLightIndicatorData.IsValid)
             {
@@ -347,11 +347,11 @@ namespace Selmetra.MK8
 
             MK8WritePage mk8WritePage = new MK8WritePage();
             List<byte> setArgs = syncData.Serialize(syncData);
-            MK8Result<bool> getChannelResult = await mk8WritePage.DoTask(serialNumber, setArgs.ToArray());
+            MK8Result<bool> writePageResult = await mk8WritePage.DoTask(serialNumber, setArgs.ToArray());
 
-            if (getChannelResult.IsValid)
+            if (writePageResult.IsValid)
             {
-                return new MK8Result<bool> { Result = getChannelResult.Result, IsValid = true };
+                return new MK8Result<bool> { Result = writePageResult.Result, IsValid = true };
             }
 
             return new MK8Result<bool> { Result = false, IsValid = false };
@@ -510,7 +510,7 @@ namespace Selmetra.MK8
         /// 0's display table. The list is indexed by channel number, so entry n must describe
         /// channel n.
         /// </summary>
-        public async Task<MK8Result<bool>> SetCalibration(string serialNumber, List<ChannelCalibrationData> calidationData, IProgress<int> progress = null)
+        public async Task<MK8Result<bool>> SetCalibration(string serialNumber, List<ChannelCalibrationData> calibrationData, IProgress<int> progress = null)
         {
             AllPages allPages = new AllPages();
 
@@ -537,13 +537,13 @@ namespace Selmetra.MK8
 
                 // Sorting by channel number makes list position match channel number whenever the
                 // list holds every channel from 0 upward.
-                calidationData = calidationData.OrderBy(s => s.ChannelNumber).ToList();
+                calibrationData = calibrationData.OrderBy(s => s.ChannelNumber).ToList();
 
                 //precision thermocouple needs to be in a separate device write as they end up jumping between channels
                 if (allPages.ChannelPages[0].SetupA.ChannelHardwareType == Mk8ChannelTypes.Precision_TC_TypeT ||
                     allPages.ChannelPages[0].SetupA.ChannelHardwareType == Mk8ChannelTypes.Precision_TC_TypeK)
                 {
-                    return await SetPrecisionThermocoupleCalibration(serialNumber, calidationData, allPages, progress);
+                    return await SetPrecisionThermocoupleCalibration(serialNumber, calibrationData, allPages, progress);
                 }
 
 
@@ -575,14 +575,14 @@ namespace Selmetra.MK8
                         // The order within a channel is calibration tables, then offset tables
                         // (differential pressure only), then the serialized config, then three
                         // 0xFF bytes. The device data is laid out back to back in this order.
-                        tempDataArgs.AddRange(dataHandler.CreateCalibrationTables(calidationData[channelNumber]));
+                        tempDataArgs.AddRange(dataHandler.CreateCalibrationTables(calibrationData[channelNumber]));
 
                         if (allPages.ChannelPages[i].SetupA.ChannelHardwareType == Mk8ChannelTypes.Differential_Pressure)
                         {
-                            tempDataArgs.AddRange(dataHandler.CreateOffsetTables((DifferentialPressureCalibrationConfig)calidationData[channelNumber]));
+                            tempDataArgs.AddRange(dataHandler.CreateOffsetTables((DifferentialPressureCalibrationConfig)calibrationData[channelNumber]));
                         }
 
-                        tempDataArgs.AddRange(calidationData[channelNumber].Serialize(calidationData[channelNumber], calidationData[channelNumber].ChannelType));
+                        tempDataArgs.AddRange(calibrationData[channelNumber].Serialize(calibrationData[channelNumber], calibrationData[channelNumber].ChannelType));
 
                         tempDataArgs.AddRange(new byte[] { 255, 255, 255 });
 
@@ -628,8 +628,8 @@ namespace Selmetra.MK8
                     {
                         byte channelNumber = allPages.ChannelPages[i].SetupB.ChannelNumber;
 
-                        tempDataArgs.AddRange(dataHandler.CreateCalibrationTables(calidationData[channelNumber]));
-                        tempDataArgs.AddRange(calidationData[channelNumber].Serialize(calidationData[channelNumber], calidationData[channelNumber].ChannelType));
+                        tempDataArgs.AddRange(dataHandler.CreateCalibrationTables(calibrationData[channelNumber]));
+                        tempDataArgs.AddRange(calibrationData[channelNumber].Serialize(calibrationData[channelNumber], calibrationData[channelNumber].ChannelType));
 
                         tempDataArgs.AddRange(new byte[] { 255, 255, 255 });
                     }
@@ -704,7 +704,7 @@ namespace Selmetra.MK8
         /// Writes a single channel's calibration at the display table location stored in the
         /// calibration data, using the same page alignment as the multi-channel version.
         /// </summary>
-        public async Task<MK8Result<bool>> SetCalibration(string serialNumber, ChannelCalibrationData calidationData, IProgress<int> progress = null)
+        public async Task<MK8Result<bool>> SetCalibration(string serialNumber, ChannelCalibrationData calibrationData, IProgress<int> progress = null)
         {
             SelmetraDataHandler dataHandler = new SelmetraDataHandler();
 
@@ -718,20 +718,20 @@ namespace Selmetra.MK8
 
             // For example, pointer 200 starts the write at 128 and carries forward the 72 existing
             // bytes before the table.
-            if (calidationData.DisplayTablePointer % 128 != 0)
+            if (calibrationData.DisplayTablePointer % 128 != 0)
             {
                 //get the beginning of the data
-                int pageStartPointer = (calidationData.DisplayTablePointer / 128) * 128;
+                int pageStartPointer = (calibrationData.DisplayTablePointer / 128) * 128;
 
                 startPointer = pageStartPointer;
-                startEeprom = calidationData.DisplayTableEeprom;
+                startEeprom = calibrationData.DisplayTableEeprom;
 
                 MK8ReadFromFlash getPageStarts = new MK8ReadFromFlash();
-                byte[] getArgs = new byte[] { (byte)calidationData.DisplayTableEeprom, (byte)(pageStartPointer >> 8), (byte)(pageStartPointer), 00, 128 };
+                byte[] getArgs = new byte[] { (byte)calibrationData.DisplayTableEeprom, (byte)(pageStartPointer >> 8), (byte)(pageStartPointer), 00, 128 };
                 MK8Result<byte[]> getStart = await getPageStarts.DoTask(serialNumber, getArgs);
                 if (getStart.IsValid)
                 {
-                    pageStart.AddRange(SelmetraDataHandler.GetSubArray(getStart.Result, 0, (calidationData.DisplayTablePointer - pageStartPointer)));
+                    pageStart.AddRange(SelmetraDataHandler.GetSubArray(getStart.Result, 0, (calibrationData.DisplayTablePointer - pageStartPointer)));
                 }
                 else
                 {
@@ -740,24 +740,24 @@ namespace Selmetra.MK8
             }
             else
             {
-                startEeprom = (byte)calidationData.DisplayTableEeprom;
-                startPointer = calidationData.DisplayTablePointer;
+                startEeprom = (byte)calibrationData.DisplayTableEeprom;
+                startPointer = calibrationData.DisplayTablePointer;
             }
 
-            tempDataArgs.AddRange(dataHandler.CreateCalibrationTables(calidationData));
+            tempDataArgs.AddRange(dataHandler.CreateCalibrationTables(calibrationData));
 
-            if (calidationData.ChannelType == CalibrationChannelTypes.DiffPressure)
+            if (calibrationData.ChannelType == CalibrationChannelTypes.DiffPressure)
             {
-                tempDataArgs.AddRange(dataHandler.CreateOffsetTables((DifferentialPressureCalibrationConfig)calidationData));
+                tempDataArgs.AddRange(dataHandler.CreateOffsetTables((DifferentialPressureCalibrationConfig)calibrationData));
             }
 
-            tempDataArgs.AddRange(calidationData.Serialize(calidationData, calidationData.ChannelType));
+            tempDataArgs.AddRange(calibrationData.Serialize(calibrationData, calibrationData.ChannelType));
 
             tempDataArgs.AddRange(new byte[] { 255, 255, 255 });
 
             if ((pageStart.Count + tempDataArgs.Count) % 128 != 0)
             {
-                ChannelCalibrationData channelPage = calidationData;
+                ChannelCalibrationData channelPage = calibrationData;
 
                 //get the end of the data
                 int pageEndPointer = (((channelPage.DisplayTablePointer / 128) * 128) + tempDataArgs.Count + pageStart.Count);
