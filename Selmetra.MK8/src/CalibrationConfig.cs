@@ -94,13 +94,13 @@ namespace Selmetra.MK8
             source.AddRange(BitConverter.GetBytes((Int16)data.RawM));
             source.AddRange(BitConverter.GetBytes((Int16)data.RawL));
 
-            source.Add((byte)data.WireType);
+            source.Add(data.WireType);
             // BitConverter writes in the byte order of the host machine. On the usual
             // little-endian Windows hosts this is the same order that Deserialize reads.
             source.AddRange(BitConverter.GetBytes(data.ReferenceResistance));
 
 
-            source.Add((byte)data.PTType);
+            source.Add(data.PTType);
             source.AddRange(BitConverter.GetBytes(data.CoffA));
             source.AddRange(BitConverter.GetBytes(data.CoffB));
             source.AddRange(BitConverter.GetBytes(data.CoffC));

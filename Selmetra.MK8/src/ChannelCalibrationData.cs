@@ -148,7 +148,7 @@ namespace Selmetra.MK8
                 // correctly.
                 List<byte> temp = Encoding.UTF8.GetBytes(data.HardwareSerial).Take(16).ToList();
                 while (temp.Count() < 16)
-                    temp.Add((byte)0);
+                    temp.Add(0);
                 result.AddRange(temp);
             }
             else

@@ -25,14 +25,14 @@ namespace Selmetra.MK8
         /// </summary>
         public void Deserialize(byte[] data)
         {
-            DataStartPointer = (ushort)(((int)data[1] << 8) + data[0]);
-            DataStartEeprom = (byte)data[2];
-            WriteIndexPointer = (ushort)(((int)data[4] << 8) + data[3]);
-            WriteIndexEeprom = (byte)data[5];
-            LoggedPointCount = (uint)((int)data[9] << 24) + ((uint)data[8] << 16) + ((uint)data[7] << 8) + data[6];
-            ExpectedNumberOfBlocks = (ushort)(((int)data[11] << 8) + data[10]);
-            HasWrapped = (int)data[12] == 1;
-            EepromSize = (byte)data[13];
+            DataStartPointer = (ushort)((data[1] << 8) + data[0]);
+            DataStartEeprom = data[2];
+            WriteIndexPointer = (ushort)((data[4] << 8) + data[3]);
+            WriteIndexEeprom = data[5];
+            LoggedPointCount = (uint)(data[9] << 24) + ((uint)data[8] << 16) + ((uint)data[7] << 8) + data[6];
+            ExpectedNumberOfBlocks = (ushort)((data[11] << 8) + data[10]);
+            HasWrapped = data[12] == 1;
+            EepromSize = data[13];
             // Absolute start offset: memory index times EepromSize KB plus the pointer, e.g. size
             // 32, index 1, pointer 100 gives 32*1*1024 + 100 = 32868.
             int arraySize = (EepromSize * DataStartEeprom * 1024) + DataStartPointer;
