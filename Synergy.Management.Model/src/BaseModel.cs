@@ -147,11 +147,11 @@ namespace Synergy.Management.Model
                         try
                         {
                             // This finds a Parse(string, culture) method on the property type. If
-                            // none is found, TP is null and Invoke throws inside the try.
-                            MethodInfo TP = PropType.GetMethod("Parse", new Type[] { typeof(System.String), typeof(CultureInfo) });
+                            // none is found, parseMethod is null and Invoke throws inside the try.
+                            MethodInfo parseMethod = PropType.GetMethod("Parse", new Type[] { typeof(System.String), typeof(CultureInfo) });
                             // Any failure, including an empty element written for a null value, is
                             // swallowed and the property keeps its current value.
-                            PI.SetValue(this, TP.Invoke(this, new object[] { currentChannelProperty.InnerText, CultureInfo.InvariantCulture }), null);
+                            PI.SetValue(this, parseMethod.Invoke(this, new object[] { currentChannelProperty.InnerText, CultureInfo.InvariantCulture }), null);
                         }
                         catch
                         { }
@@ -161,7 +161,7 @@ namespace Synergy.Management.Model
                         // Whitespace-only text leaves the string property unchanged. Other text is
                         // stored untrimmed.
                         if (currentChannelProperty.InnerText.Trim().Length > 0)
-                            PI.SetValue(this, (object)currentChannelProperty.InnerText, null);
+                            PI.SetValue(this, currentChannelProperty.InnerText, null);
                     }
                 }
             }

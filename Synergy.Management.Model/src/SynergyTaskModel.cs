@@ -570,12 +570,7 @@ namespace Synergy.Management.Model
         public ChannelAlarmLevels GetAlarmLevels(int sensorId, int channelId)
         {
             string sURL = String.Format("{0}/alarmlevels/{1}?channelId={2}", ServiceUrl, sensorId, channelId + 1);
-            var alarmLevels = Rest.GetJson<ChannelAlarmLevels>(sURL);
-            if (alarmLevels != null)
-            {
-                return alarmLevels;
-            }
-            return null;
+            return Rest.GetJson<ChannelAlarmLevels>(sURL);
         }
 
         /// <summary>
