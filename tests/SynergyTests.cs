@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The Synergy model's jobs (J1-J11) through its public calls, against the web service
+    /// The Synergy model's jobs through its public calls, against the web service
     /// stand-in started afresh for each test on a free port at /ems/api/.
     /// </summary>
     public class SynergyTests : IDisposable
@@ -41,7 +41,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J1_CheckServiceConnection_AcceptsGoodCredentials()
+        public void CheckServiceConnection_AcceptsGoodCredentials()
         {
             var model = new SynergyTaskModel(admin, url);
             var captions = new List<string>();
@@ -51,7 +51,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_MainDisplayModel_ListsGroupsSitesGridsAndTheirSensors()
+        public void MainDisplayModel_ListsGroupsSitesGridsAndTheirSensors()
         {
             var display = new MainDisplayModel(url);
 
@@ -78,7 +78,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J3_LatestReadings_AreRawInCalibrationMode()
+        public void LatestReadings_AreRawInCalibrationMode()
         {
             var display = new MainDisplayModel(url);
             bool inCalibrationMode;
@@ -92,7 +92,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_GetCalibration_ReadsEachChannelTypeAndWritesAnAuditEntry()
+        public void GetCalibration_ReadsEachChannelTypeAndWritesAnAuditEntry()
         {
             var model = new SynergyTaskModel(admin, url);
             var coldRoom = model.GetTaskSensorData(1);
@@ -139,7 +139,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_UpdateCalibration_StoresEachChannelTypeWithAuditText()
+        public void UpdateCalibration_StoresEachChannelTypeWithAuditText()
         {
             var model = new SynergyTaskModel(admin, url);
 
@@ -169,7 +169,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_CalibrationTables_DescriptionsDefaultsValuesAuditAndDueDate()
+        public void CalibrationTables_DescriptionsDefaultsValuesAuditAndDueDate()
         {
             var model = new SynergyTaskModel(admin, url);
 
@@ -198,7 +198,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_SensorFacts_TaskDataAlarmLevelsSR2AndSerialReplacement()
+        public void SensorFacts_TaskDataAlarmLevelsSR2AndSerialReplacement()
         {
             var model = new SynergyTaskModel(admin, url);
 
@@ -222,7 +222,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J8_InsertSensorData_UploadsRowsAndTheCompletionAudit()
+        public void InsertSensorData_UploadsRowsAndTheCompletionAudit()
         {
             var model = new SynergyTaskModel(admin, url);
             var sensor = model.GetTaskSensorData(1);
@@ -242,7 +242,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_ServerTimeAndCompliance()
+        public void ServerTimeAndCompliance()
         {
             var model = new SynergyTaskModel(admin, url);
 
@@ -252,13 +252,13 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_ValidateUser_AcceptsAUserWithThePermission()
+        public void ValidateUser_AcceptsAUserWithThePermission()
         {
             Assert.True(new SynergyTaskModel(admin, url).ValidateUser("admin", "secret", 1, "Calibrate"));
         }
 
         [Fact]
-        public void J11_CalibrationModelsXml_SaveAndLoadChannels()
+        public void CalibrationModelsXml_SaveAndLoadChannels()
         {
             var doc = new XmlDocument();
             doc.LoadXml("<Sensor><Channels/></Sensor>");
